@@ -1,0 +1,11 @@
+namespace AppInfoCenter.Common.Entity
+{
+    public class LogStrategy
+    {
+        public string Name;
+
+        public bool LogInRelease;
+
+        public IncludeInfoStrategy IncludeInfoStrategy;
+    }
+}
