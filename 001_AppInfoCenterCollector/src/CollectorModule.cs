@@ -220,6 +220,10 @@ namespace AppInfoCenter.Collector
                     {
                         return;
                     }
+                    else if (ht != null)
+                    {
+                        ht.Add(exceptionIdentity, string.Empty);
+                    }
                 }
             }
 

@@ -172,14 +172,27 @@ namespace AppInfoCenter.Collector
             HttpRequest request = Context.Request;
             if (request != null)
             {
-                info.LogonUser = request.LogonUserIdentity.Name;
+                try
+                {
+                    info.LogonUser = request.LogonUserIdentity.Name;
+                }
+                catch (NotImplementedException)
+                {
+                    info.LogonUser = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+                }
                 info.HttpMethod = request.HttpMethod;
                 info.URL = request.Url.ToString();
                 info.URLReferrer = request.UrlReferrer == null ? string.Empty : request.UrlReferrer.ToString();
                 if (includeInfoStrategy.IncludeQueryStrings)
-                    info.QueryStrings = request.QueryString;
+                {
+                    info.QueryStrings = new NameValueCollection();
+                    info.QueryStrings.Add(request.QueryString);
+                }
                 if (includeInfoStrategy.IncludeForms)
-                    info.Forms = request.Form;
+                {
+                    info.Forms = new NameValueCollection();
+                    info.Forms.Add(request.Form);
+                }
                 if (includeInfoStrategy.IncludeServerVariables)
                 {
                     info.ServerVariables = new NameValueCollection();
