@@ -37,13 +37,14 @@ namespace AppInfoCenter.Collector.Tests
             Assert.Contains("field", context["Forms"].ToObject<string[]>());
             Assert.Contains("visitor", context["RequestCookies"].ToObject<string[]>());
             Assert.NotEmpty(context["ServerVariables"]);
+            Assert.NotEmpty(context["ResponseCookies"]);
 
             // No mapping, or an unknown strategy name: the default strategy, which includes none of them.
             foreach (var text in new[] { "InvalidOperationException: default " + m, "ArgumentException: unknown " + m })
             {
                 var item = site.Received(text);
                 Assert.Equal("Orders", (string)item["CategoryName"]);
-                foreach (var part in new[] { "QueryStrings", "Forms", "RequestCookies", "ServerVariables" })
+                foreach (var part in new[] { "QueryStrings", "Forms", "RequestCookies", "ResponseCookies", "ServerVariables" })
                 {
                     Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, item["HttpContextInfo"][part].Type);
                 }

@@ -24,7 +24,7 @@ namespace AppInfoCenter.Collector.Tests
         [Fact]
         public void HealthShowsThePollingScriptAndTheCounters()
         {
-            Assert.Contains("}, 1000); })", site.Text("Health.axd"));
+            Assert.Contains("}, 2000); })", site.Text("Health.axd"));
 
             JArray counters;
             int received;
