@@ -47,10 +47,8 @@ namespace AppInfoCenter.Collector.Tests
             {
                 try
                 {
-                    if (Get("Default.aspx").StatusCode == HttpStatusCode.OK)
-                    {
-                        break;
-                    }
+                    Get("Default.aspx").EnsureSuccessStatusCode();
+                    break;
                 }
                 catch (Exception) when (DateTime.Now < end)
                 {
@@ -118,13 +116,14 @@ namespace AppInfoCenter.Collector.Tests
         // Changes the collector's settings file, or puts it back as it was, and gives its watcher time.
         public void ChangeConfig(string from, string to)
         {
-            File.WriteAllText(ConfigPath, from.Length == 0 ? config : config.Replace(from, to));
+            File.WriteAllText(ConfigPath, config.Replace(from, to));
             Thread.Sleep(3000);
         }
 
         public void RestoreConfig()
         {
-            ChangeConfig(string.Empty, string.Empty);
+            File.WriteAllText(ConfigPath, config);
+            Thread.Sleep(3000);
         }
 
         public void StopRemoteService()
