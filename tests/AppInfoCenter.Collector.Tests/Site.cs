@@ -72,9 +72,9 @@ namespace AppInfoCenter.Collector.Tests
         }
 
         // The item whose message (or "ExceptionType: message") is text, with its type added as "Type".
-        public JObject Received(string text, int seconds = 30)
+        public JObject Received(string text)
         {
-            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+            for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
             {
                 var item = Find(text);
                 if (item != null)
