@@ -234,6 +234,7 @@ namespace AppInfoCenter.Collector
                     if (xnExceptionHandleStrategyMapping != null)
                     {
                         XmlNodeList xnMappingList = xnExceptionHandleStrategyMapping.SelectNodes("Mapping");
+                        ExceptionModule.HandledException.ExceptionHandleStrategyMappingList.Clear();
                         foreach (XmlNode xnMapping in xnMappingList)
                         {
                             if (xnMapping is XmlComment)

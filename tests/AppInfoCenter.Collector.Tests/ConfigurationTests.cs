@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Http;
 using Xunit;
 
 namespace AppInfoCenter.Collector.Tests
@@ -27,6 +29,24 @@ namespace AppInfoCenter.Collector.Tests
                 site.RestoreConfig();
             }
             Assert.Equal("Changed", (string)site.Received(m)["CategoryName"]);
+        }
+
+        [Fact]
+        public void AChangedHandledExceptionMappingIsUsedFromTheNextRequestOn()
+        {
+            string m = Guid.NewGuid().ToString("N");
+            HttpResponseMessage response;
+            try
+            {
+                site.ChangeConfig("MappedStrategyName=\"IncludeAllInfo\"", "MappedStrategyName=\"RedirectToErrorPage\"");
+                response = site.Get("Call.aspx?do=handle&m=" + m);
+            }
+            finally
+            {
+                site.RestoreConfig();
+            }
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.Equal("/Error.aspx", response.Headers.Location.OriginalString);
         }
 
         [Theory]
