@@ -22,6 +22,12 @@ namespace AppInfoCenter.Collector
 
     public class CollectorModule : IHttpModule
     {
+        #region Fields
+
+        private static object exceptionIdentityLocker = new object();
+
+        #endregion
+
         #region IHttpModule Members
 
         public void Dispose()
@@ -194,35 +200,36 @@ namespace AppInfoCenter.Collector
 
             #region Ignore Continues Exception
 
-            context.Server.ClearError();
-
             if (ConfigProvider.ExceptionModule.Combine)
             {
                 string exceptionIdentity = FormsAuthentication.HashPasswordForStoringInConfigFile(exception.Message + exception.StackTrace, "md5");
 
-                if (context.Cache[ConfigProvider.CacheExceptionIdentityKey] == null)
+                lock (exceptionIdentityLocker)
                 {
-                    var ht = new Dictionary<string, string>();
-
-                    ht.Add(exceptionIdentity, string.Empty);
-                    context.Cache.Insert(
-                        ConfigProvider.CacheExceptionIdentityKey,
-                        ht,
-                        null,
-                        DateTime.Now.AddMilliseconds(ConfigProvider.ExceptionModule.CombineResetInterval),
-                        Cache.NoSlidingExpiration);
-                }
-                else
-                {
-                    var ht = context.Cache[ConfigProvider.CacheExceptionIdentityKey] as Dictionary<string, string>;
-
-                    if (ht != null && ht.ContainsKey(exceptionIdentity))
+                    if (context.Cache[ConfigProvider.CacheExceptionIdentityKey] == null)
                     {
-                        return;
-                    }
-                    else if (ht != null)
-                    {
+                        var ht = new Dictionary<string, string>();
+
                         ht.Add(exceptionIdentity, string.Empty);
+                        context.Cache.Insert(
+                            ConfigProvider.CacheExceptionIdentityKey,
+                            ht,
+                            null,
+                            DateTime.Now.AddMilliseconds(ConfigProvider.ExceptionModule.CombineResetInterval),
+                            Cache.NoSlidingExpiration);
+                    }
+                    else
+                    {
+                        var ht = context.Cache[ConfigProvider.CacheExceptionIdentityKey] as Dictionary<string, string>;
+
+                        if (ht != null && ht.ContainsKey(exceptionIdentity))
+                        {
+                            return;
+                        }
+                        else if (ht != null)
+                        {
+                            ht.Add(exceptionIdentity, string.Empty);
+                        }
                     }
                 }
             }
@@ -292,6 +299,7 @@ namespace AppInfoCenter.Collector
                     redirectUrl += string.Format("&Message={0}", info.FriendlyMessage);
                 }
 
+                context.Server.ClearError();
                 context.Response.Redirect(redirectUrl, false);
             }
 

@@ -34,9 +34,9 @@ namespace AppInfoCenter.Collector
 
         #region Enqueue Methods
 
-        internal static void Enqueue(LogInfo info)
+        internal static void Enqueue(LogInfo info, bool requeue = false)
         {
-            if (info == null || !enabled) return;
+            if (info == null || !enabled && !requeue) return;
             lock (logQueueLocker)
             {
                 if (logQueue.Count >= ConfigProvider.LogModule.MemoryQueueMaxCount)
@@ -45,9 +45,9 @@ namespace AppInfoCenter.Collector
             }
         }
 
-        internal static void Enqueue(ExceptionInfo info)
+        internal static void Enqueue(ExceptionInfo info, bool requeue = false)
         {
-            if (info == null || !enabled) return;
+            if (info == null || !enabled && !requeue) return;
             lock (exceptionQueueLocker)
             {
                 if (exceptionQueue.Count >= ConfigProvider.ExceptionModule.MemoryQueueMaxCount)
@@ -56,9 +56,9 @@ namespace AppInfoCenter.Collector
             }
         }
 
-        internal static void Enqueue(AspNetTraceInfo info)
+        internal static void Enqueue(AspNetTraceInfo info, bool requeue = false)
         {
-            if (info == null || !enabled) return;
+            if (info == null || !enabled && !requeue) return;
             lock (aspNetTraceQueueLocker)
             {
                 if (aspNetTraceQueue.Count >= ConfigProvider.PerformanceModule.AspNetTraceLog.MemoryQueueMaxCount)
@@ -238,7 +238,7 @@ namespace AppInfoCenter.Collector
                     {
                         interval = ConfigProvider.Common.MemoryQueueCheckIntervalWhenServiceUnavailable;
                         foreach (LogInfo info in infoList)
-                            MemoryQueue.Enqueue(info);
+                            MemoryQueue.Enqueue(info, true);
                     }
                 }
                 Thread.Sleep(interval);
@@ -263,7 +263,7 @@ namespace AppInfoCenter.Collector
                     {
                         interval = ConfigProvider.Common.MemoryQueueCheckIntervalWhenServiceUnavailable;
                         foreach (ExceptionInfo info in infoList)
-                            MemoryQueue.Enqueue(info);
+                            MemoryQueue.Enqueue(info, true);
                     }
                 }
                 Thread.Sleep(interval);
@@ -288,7 +288,7 @@ namespace AppInfoCenter.Collector
                     {
                         interval = ConfigProvider.Common.MemoryQueueCheckIntervalWhenServiceUnavailable;
                         foreach (AspNetTraceInfo info in infoList)
-                            MemoryQueue.Enqueue(info);
+                            MemoryQueue.Enqueue(info, true);
                     }
                 }
                 Thread.Sleep(interval);
@@ -334,6 +334,9 @@ namespace AppInfoCenter.Collector
                         {
                             info = binaryFormatter.Deserialize(fileStream) as AbstractInfo;
                             infoList.Add(info);
+                        }
+                        catch (Exception)
+                        {
                         }
                         finally
                         {

@@ -67,7 +67,7 @@ namespace AppInfoCenter.Collector.Tests
             response = site.Get("Call.aspx?do=argument&m=" + m);
             Assert.Equal("/Error.aspx/?ID=" + site.Received("ArgumentNullException: " + m)["ID"], response.Headers.Location.OriginalString);
             response = site.Get("Call.aspx?do=throw&m=" + m);
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal("UnhandledException", (string)site.Received("InvalidOperationException: " + m)["CategoryName"]);
         }
 
@@ -78,7 +78,7 @@ namespace AppInfoCenter.Collector.Tests
             Thread.Sleep(6000); // CombineResetInterval: what came before is forgotten
             site.Get("Call.aspx?do=throw&m=" + first);
             site.Get("Call.aspx?do=throw&m=" + repeated);
-            site.Get("Call.aspx?do=throw&m=" + repeated);
+            Assert.Equal(HttpStatusCode.InternalServerError, site.Get("Call.aspx?do=throw&m=" + repeated).StatusCode);
             site.Received("InvalidOperationException: " + first);
             site.Received("InvalidOperationException: " + repeated);
             Thread.Sleep(6000);
