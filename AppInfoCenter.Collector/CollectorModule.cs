@@ -208,27 +208,27 @@ namespace AppInfoCenter.Collector
                 {
                     if (context.Cache[ConfigProvider.CacheExceptionIdentityKey] == null)
                     {
-                        var ht = new Dictionary<string, string>();
+                        var exceptionIdentities = new Dictionary<string, string>();
 
-                        ht.Add(exceptionIdentity, string.Empty);
+                        exceptionIdentities.Add(exceptionIdentity, string.Empty);
                         context.Cache.Insert(
                             ConfigProvider.CacheExceptionIdentityKey,
-                            ht,
+                            exceptionIdentities,
                             null,
                             DateTime.Now.AddMilliseconds(ConfigProvider.ExceptionModule.CombineResetInterval),
                             Cache.NoSlidingExpiration);
                     }
                     else
                     {
-                        var ht = context.Cache[ConfigProvider.CacheExceptionIdentityKey] as Dictionary<string, string>;
+                        var exceptionIdentities = context.Cache[ConfigProvider.CacheExceptionIdentityKey] as Dictionary<string, string>;
 
-                        if (ht != null && ht.ContainsKey(exceptionIdentity))
+                        if (exceptionIdentities != null && exceptionIdentities.ContainsKey(exceptionIdentity))
                         {
                             return;
                         }
-                        else if (ht != null)
+                        else if (exceptionIdentities != null)
                         {
-                            ht.Add(exceptionIdentity, string.Empty);
+                            exceptionIdentities.Add(exceptionIdentity, string.Empty);
                         }
                     }
                 }
@@ -292,11 +292,11 @@ namespace AppInfoCenter.Collector
 
                 string redirectUrl = string.Format("{0}/?ID={1}", strategy.RedirectUrl, exceptionID);
 
-                var info = exception as BusinessException;
+                var businessException = exception as BusinessException;
 
-                if (info != null && !string.IsNullOrEmpty(info.FriendlyMessage))
+                if (businessException != null && !string.IsNullOrEmpty(businessException.FriendlyMessage))
                 {
-                    redirectUrl += string.Format("&Message={0}", info.FriendlyMessage);
+                    redirectUrl += string.Format("&Message={0}", businessException.FriendlyMessage);
                 }
 
                 context.Server.ClearError();
@@ -611,7 +611,7 @@ namespace AppInfoCenter.Collector
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
 
-                long cputStart = GetCurrentThreadTimes();
+                long cpuStart = GetCurrentThreadTimes();
 
                 for (int i = 0; i < iteration; i++)
                 {
@@ -620,7 +620,7 @@ namespace AppInfoCenter.Collector
 
                 stopwatch.Stop();
 
-                long cpuTime = GetCurrentThreadTimes() - cputStart;
+                long cpuTime = GetCurrentThreadTimes() - cpuStart;
                 long memory = GC.GetTotalMemory(false);
 
                 performanceInfo.TotalTimeElapsed = stopwatch.ElapsedMilliseconds.ToString("N0") + " ms";

@@ -68,10 +68,10 @@ namespace AppInfoCenter.Collector
             TraceContext traceCtx = HttpContext.Current.Trace;
             if (traceCtx == null)
                 return null;
-            MethodInfo GetDataMethod = traceCtx.GetType().GetMethod("GetData", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod);
-            if (GetDataMethod == null)
+            MethodInfo getDataMethod = traceCtx.GetType().GetMethod("GetData", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod);
+            if (getDataMethod == null)
                 return null;
-            DataSet ds = GetDataMethod.Invoke(traceCtx, null) as DataSet;
+            DataSet ds = getDataMethod.Invoke(traceCtx, null) as DataSet;
             if (ds == null)
                 return null;
             info.Data = ds;
