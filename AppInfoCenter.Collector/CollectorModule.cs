@@ -738,14 +738,7 @@ namespace AppInfoCenter.Collector
 
             #endregion
 
-            ExceptionHandleStrategy strategy = null;
-
-            var result = ConfigProvider.ExceptionModule.HandleStrategy.StrategyList.Find(s => s.Name == strategyName);
-
-            if (result != null)
-            {
-                strategy = result;
-            }
+            var strategy = ConfigProvider.ExceptionModule.HandleStrategy.StrategyList.Find(s => s.Name == strategyName);
 
             HandleException(categoryName, exception, strategy, reThrow);
         }
@@ -1020,14 +1013,7 @@ namespace AppInfoCenter.Collector
             string message,
             PerformanceInfo performanceInfo)
         {
-            LogStrategy strategy = null;
-
-            var result = ConfigProvider.LogModule.StrategyList.Find(s => s.Name == level.ToString());
-
-            if (result != null)
-            {
-                strategy = result;
-            }
+            var strategy = ConfigProvider.LogModule.StrategyList.Find(s => s.Name == level.ToString());
 
             LogWithPerformanceInfo(level, categoryName, message, strategy, performanceInfo);
         }

@@ -444,7 +444,7 @@ namespace AppInfoCenter.Collector
 
                         var xnItemList = xnItems.SelectNodes("Item");
                         PerformanceModule.HealthHandler.PerformanceCounterItems.Clear();
-                        foreach (XmlNode xnItem in xnItems)
+                        foreach (XmlNode xnItem in xnItemList)
                         {
                             if (xnItem is XmlComment)
                             {
